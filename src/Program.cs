@@ -60,6 +60,7 @@ namespace WinProcess
 
 
             taskLogFile = new FileInfo(lib.Paths.TASKLOGS_FOLDER + Path.DirectorySeparatorChar + taskTitle);
+            logResponseData(message);
 
             if (!loadTaskData(par))
             {
@@ -158,9 +159,9 @@ namespace WinProcess
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
                 // WaitForExit takes milliseconds, so minutes are scaled by 60000; e.g. 60 minutes
-                // gives 3600000. In int arithmetic this overflows once maxruntime exceeds 35791,
-                // and a negative value other than -1 makes WaitForExit throw.
-                proc.WaitForExit(maxruntime * 60 *1000);
+                // gives 3600000. The product is taken in long and capped at int.MaxValue (about
+                // 24.8 days); a negative value other than -1 makes WaitForExit throw.
+                proc.WaitForExit((int)Math.Min((long)maxruntime * 60 * 1000, int.MaxValue));
                 if (proc.HasExited)
                 {
                     exitCode = proc.ExitCode;
