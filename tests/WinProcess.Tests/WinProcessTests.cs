@@ -87,7 +87,7 @@ namespace WinProcess.Tests
             String log = read("tasklogs/account");
             Assert.Contains("Domain: WORKGROUP", log);
             Assert.Contains("Username: backup", log);
-            Assert.Contains("ran", log);
+            Assert.Contains(Environment.NewLine + "ran" + Environment.NewLine, log);
         }
 
         [Fact]
