@@ -38,14 +38,14 @@ namespace WinProcess
             {
                 password = "";
             }
-            String logFilePath = ReadData.getTaskFilepath(taskTitle);
+            String taskFilePath = ReadData.getTaskFilepath(taskTitle);
             // Logging does not stop the run; a missing or unreadable settings file ends with exit
             // code 1 in loadTaskData.
-            if(logFilePath.Length == 0)
+            if(taskFilePath.Length == 0)
             {
                 logResponseData("Task settings file not found for : " + taskTitle);
             }
-            par = ReadData.getTaskParameters(logFilePath);
+            par = ReadData.getTaskParameters(taskFilePath);
             if(par == null)
             {
                 logResponseData("Task settings file could not be read : " + taskTitle);
