@@ -54,9 +54,9 @@ namespace WinProcess
             
 
             exitCode = 0;
-            current = System.DateTime.Now;
+            current = DateTime.Now;
             taskType = "Windows Process";
-            message = lib.Paths.line + (current.ToString() + " - " + taskType) + " - " + taskTitle;
+            message = lib.Paths.line + current.ToString() + " - " + taskType + " - " + taskTitle;
 
 
             taskLogFile = new FileInfo(lib.Paths.TASKLOGS_FOLDER + Path.DirectorySeparatorChar + taskTitle);
@@ -96,9 +96,8 @@ namespace WinProcess
                     // than failing the task.
                     maxruntime = Convert.ToInt32(par[4]);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ex.ToString();
                     maxruntime = 60;
                     logResponseData("Invalid max runtime set, using max runtime = 60 minutes");
                 }
@@ -134,7 +133,7 @@ namespace WinProcess
                     proc.StartInfo.Domain = domain;
                     proc.StartInfo.UserName = username;
                     SecureString ss = new SecureString();
-                    foreach (char c in password.ToCharArray())
+                    foreach (char c in password)
                     {
                       ss.AppendChar(c);
                     }
